@@ -1,0 +1,16 @@
+using System.Net.Http;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.AspNetCore.SignalR.Client;
+
+namespace WorkSessionTracker.Desktop.Services;
+
+// --- Local DTOs ---
+public record ChatUserDto(string Id, string UserName, string Email);
+/// <summary>
+/// Carries the room id, plus a flag that is true only when the room was newly created.
+/// </summary>
+public record DirectRoomResult(int RoomId, bool IsNew);
+public record GroupRoomResult(int RoomId, string Name);
