@@ -1,0 +1,5 @@
+namespace WorkSessionTracker.Desktop.Services;
+
+public class ActivityTrackingService
+{
+}

@@ -1,0 +1,6 @@
+namespace WorkSessionTracker.Desktop.Services;
+
+public class IdleDetectionService
+{
+    public void ResetKeyboardIdle() { }
+}

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace WorkSessionTracker.Desktop.ViewModels;
+
+public partial class TodaySessionViewsModel : ObservableObject
+{
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace WorkSessionTracker.Desktop.Views;
+
+public partial class AnnouncementsWindow : Window
+{
+    public AnnouncementsWindow()
+    {
+        InitializeComponent();
+    }
+}

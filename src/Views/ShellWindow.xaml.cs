@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace WorkSessionTracker.Desktop.Views;
+
+public partial class ShellWindow : Window
+{
+    public ShellWindow()
+    {
+        InitializeComponent();
+    }
+}

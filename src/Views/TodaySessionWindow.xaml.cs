@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace WorkSessionTracker.Desktop.Views;
+
+public partial class TodaySessionWindow : Window
+{
+    public TodaySessionWindow()
+    {
+        InitializeComponent();
+    }
+}
