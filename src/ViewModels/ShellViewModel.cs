@@ -1,11 +1,125 @@
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using WorkSessionTracker.Desktop.Configuration;
+using WorkSessionTracker.Desktop.Services;
+using WorkSessionTracker.Desktop.Views;
 
 namespace WorkSessionTracker.Desktop.ViewModels;
 
+/// <summary>
+/// The shell after sign-in: a page area (dashboard, team, RustDesk) and the buttons that open
+/// the task picker, the timer window, today's report and announcements, and log out.
+/// </summary>
 public partial class ShellViewModel : ObservableObject
 {
-    public Task<(string? Feature, int? TaskId, int? ResumeWorkTaskId)> OpenTasksForSwitchAsync() =>
-        Task.FromResult<(string?, int?, int?)>((null, null, null));
+    private readonly ApiService _apiService;
+    private readonly UserSessionService _userSession;
+    private readonly NavigationService _navigation;
+    private readonly SignalRService _signalR;
 
-    public Task OpenTasksAfterSwitchAsync() => Task.CompletedTask;
+    [ObservableProperty] private object? _currentPage;
+
+    public DashboardViewModel Dashboard { get; }
+    public RustDeskViewModel? RustDesk { get; }
+
+    /// <summary>Team is for admins, or for those whose "Team" permission covers this device.</summary>
+    public bool IsTeamVisible { get; }
+    public bool IsRustDeskVisible { get; }
+
+    public ShellViewModel(ApiService apiService, UserSessionService userSession, NavigationService navigation,
+        SignalRService signalR, DashboardViewModel dashboard)
+    {
+        _apiService = apiService;
+        _userSession = userSession;
+        _navigation = navigation;
+        _signalR = signalR;
+        Dashboard = dashboard;
+
+        var isAdmin = userSession.IsInRole("Admin") || userSession.IsInRole("SuperAdmin") || userSession.IsInRole("RustDeskAdmin");
+        IsTeamVisible = isAdmin || userSession.HasPermission("Team", DeviceConfig.IsOfficeComputer);
+        IsRustDeskVisible = isAdmin;
+        if (IsRustDeskVisible)
+            RustDesk = Services.GetRequiredService<RustDeskViewModel>();
+
+        Navigate(Dashboard);
+    }
+
+    private static IServiceProvider Services => App.AppHost!.Services;
+
+    [RelayCommand]
+    private void Navigate(object? page)
+    {
+        if (page is null || ReferenceEquals(page, CurrentPage)) return;
+        if (ReferenceEquals(CurrentPage, Dashboard)) Dashboard.OnNavigatedFrom();
+        CurrentPage = page;
+        if (ReferenceEquals(page, Dashboard)) Dashboard.OnNavigatedTo();
+        else if (page is RustDeskViewModel rustDesk) _ = rustDesk.LoadAsync();
+    }
+
+    /// <summary>The Tasks button: a pick opens the timer window on it.</summary>
+    [RelayCommand]
+    private async Task OpenTasksAsync()
+    {
+        var (feature, taskId, resumeWorkTaskId) = await OpenTasksForSwitchAsync();
+        if (feature is not null || resumeWorkTaskId is not null)
+            _navigation.ShowMainWindow(feature, taskId, resumeWorkTaskId);
+    }
+
+    [RelayCommand]
+    private void OpenTimer() => _navigation.ShowMainWindow(null, null, null);
+
+    [RelayCommand]
+    private void OpenToday()
+    {
+        var window = Services.GetRequiredService<TodaySessionWindow>();
+        window.DataContext = Services.GetRequiredService<TodaySessionViewsModel>();
+        window.Owner = ShellWindowIfShown();
+        window.ShowDialog();
+    }
+
+    [RelayCommand]
+    private async Task LogoutAsync()
+    {
+        if (_userSession.SessionId is int sessionId)
+            await _apiService.LogoutAsync(sessionId);
+        _userSession.Clear();
+        await _signalR.DisconnectAsync();
+        _navigation.ShowLoginWindowAndCloseOthers();
+    }
+
+    /// <summary>
+    /// The task picker as a dialog over the shell: what was picked, or three nulls when it was
+    /// closed without a pick.
+    /// </summary>
+    public Task<(string? Feature, int? TaskId, int? ResumeWorkTaskId)> OpenTasksForSwitchAsync()
+    {
+        var vm = Services.GetRequiredService<TaskManagementViewModel>();
+        var window = Services.GetRequiredService<TaskManagementWindow>();
+        window.DataContext = vm;
+        window.Owner = ShellWindowIfShown();
+        (string?, int?, int?) pick = window.ShowDialog() == true
+            ? (vm.PickedFeature, vm.PickedTaskId, vm.PickedResumeWorkTaskId)
+            : (null, null, null);
+        return Task.FromResult(pick);
+    }
+
+    /// <summary>
+    /// After a switch or an end: back to the shell with the picker open.
+    /// </summary>
+    public async Task OpenTasksAfterSwitchAsync()
+    {
+        // Lets the caller finish closing the timer window before the modal picker opens.
+        await Task.Yield();
+        _navigation.ShowShellWindow(false);
+        await OpenTasksAsync();
+    }
+
+    /// <summary>Called when the shell window closes.</summary>
+    public void OnClosed() => Dashboard.OnNavigatedFrom();
+
+    // A hidden shell cannot own a dialog: the picker opens from the hidden timer window too.
+    private static Window? ShellWindowIfShown() =>
+        Application.Current.Windows.OfType<ShellWindow>().FirstOrDefault(w => w.IsVisible);
 }

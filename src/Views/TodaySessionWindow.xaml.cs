@@ -1,4 +1,5 @@
 using System.Windows;
+using WorkSessionTracker.Desktop.ViewModels;
 
 namespace WorkSessionTracker.Desktop.Views;
 
@@ -7,5 +8,9 @@ public partial class TodaySessionWindow : Window
     public TodaySessionWindow()
     {
         InitializeComponent();
+        Loaded += async (_, _) =>
+        {
+            if (DataContext is TodaySessionViewsModel vm) await vm.LoadAsync();
+        };
     }
 }

@@ -4,23 +4,32 @@ using WorkSessionTracker.Desktop.Services;
 
 namespace WorkSessionTracker.Desktop.Tests;
 
-/// <summary>Answers every request with one fixed reply and keeps the last request.</summary>
-public sealed class ReplyHandler(HttpStatusCode status, string body) : HttpMessageHandler
+/// <summary>
+/// Answers each request with the reply its route gives (or one fixed reply) and keeps every
+/// request as "METHOD path?query" with its body.
+/// </summary>
+public sealed class ReplyHandler(Func<string, (HttpStatusCode Status, string Body)> route) : HttpMessageHandler
 {
+    public ReplyHandler(HttpStatusCode status, string body) : this(_ => (status, body)) { }
+
+    public List<(string Request, string? Body)> Requests { get; } = new();
     public HttpRequestMessage? LastRequest { get; private set; }
-    public string? LastBody { get; private set; }
+    public string? LastBody => Requests[^1].Body;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         LastRequest = request;
-        LastBody = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
-        return new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        var line = $"{request.Method} {request.RequestUri!.PathAndQuery}";
+        var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
+        lock (Requests) Requests.Add((line, body));
+        var (status, reply) = route(line);
+        return new HttpResponseMessage(status) { Content = new StringContent(reply, Encoding.UTF8, "application/json") };
     }
 }
 
 public class ApiServiceTests
 {
-    private static ApiService Api(HttpMessageHandler handler) =>
+    public static ApiService Api(HttpMessageHandler handler) =>
         new(new HttpClient(handler) { BaseAddress = new Uri("http://127.0.0.1/") });
 
     [Fact]
