@@ -18,24 +18,30 @@ public partial class ShellViewModel : ObservableObject
     private readonly UserSessionService _userSession;
     private readonly NavigationService _navigation;
     private readonly SignalRService _signalR;
+    private readonly ChatSignalRService _chatSignalR;
 
     [ObservableProperty] private object? _currentPage;
+    /// <summary>Created once the chat hub is connected.</summary>
+    [ObservableProperty] private TeamPanelViewModel? _team;
 
     public DashboardViewModel Dashboard { get; }
     public RustDeskViewModel? RustDesk { get; }
+    public AnnouncementsViewModel Announcements { get; }
 
     /// <summary>Team is for admins, or for those whose "Team" permission covers this device.</summary>
     public bool IsTeamVisible { get; }
     public bool IsRustDeskVisible { get; }
 
     public ShellViewModel(ApiService apiService, UserSessionService userSession, NavigationService navigation,
-        SignalRService signalR, DashboardViewModel dashboard)
+        SignalRService signalR, ChatSignalRService chatSignalR, DashboardViewModel dashboard, AnnouncementsViewModel announcements)
     {
         _apiService = apiService;
         _userSession = userSession;
         _navigation = navigation;
         _signalR = signalR;
+        _chatSignalR = chatSignalR;
         Dashboard = dashboard;
+        Announcements = announcements;
 
         var isAdmin = userSession.IsInRole("Admin") || userSession.IsInRole("SuperAdmin") || userSession.IsInRole("RustDeskAdmin");
         IsTeamVisible = isAdmin || userSession.HasPermission("Team", DeviceConfig.IsOfficeComputer);
@@ -44,9 +50,30 @@ public partial class ShellViewModel : ObservableObject
             RustDesk = Services.GetRequiredService<RustDeskViewModel>();
 
         Navigate(Dashboard);
+        Announcements.LoadCommand.Execute(null);
+        _ = ConnectHubsAsync();
     }
 
     private static IServiceProvider Services => App.AppHost!.Services;
+
+    /// <summary>
+    /// The chat hub carries calls, so it is connected with the shell and the team panel made then;
+    /// the session hub brings announcements while no timer window is up.
+    /// </summary>
+    private async Task ConnectHubsAsync()
+    {
+        if (_userSession.Token is not { } token) return;
+        try
+        {
+            await _signalR.ConnectAsync(token);
+            await _chatSignalR.ConnectAsync(token);
+        }
+        catch (Exception)
+        {
+            // Hubs unreachable: the pages still work over the REST API, without live updates.
+        }
+        Team = Services.GetRequiredService<TeamPanelViewModel>();
+    }
 
     [RelayCommand]
     private void Navigate(object? page)
@@ -79,6 +106,17 @@ public partial class ShellViewModel : ObservableObject
         window.ShowDialog();
     }
 
+    [RelayCommand]
+    private async Task OpenAnnouncementsAsync()
+    {
+        var window = Services.GetRequiredService<AnnouncementsWindow>();
+        window.DataContext = Announcements;
+        window.Owner = ShellWindowIfShown();
+        await Announcements.LoadAsync();
+        window.ShowDialog();
+    }
+
+    /// <summary>Closing the shell (which logout does) disconnects the chat hub.</summary>
     [RelayCommand]
     private async Task LogoutAsync()
     {
@@ -116,8 +154,17 @@ public partial class ShellViewModel : ObservableObject
         await OpenTasksAsync();
     }
 
-    /// <summary>Called when the shell window closes.</summary>
-    public void OnClosed() => Dashboard.OnNavigatedFrom();
+    /// <summary>Called when the shell window closes: leaves a running call and the chat hub.</summary>
+    public async Task OnClosedAsync()
+    {
+        Dashboard.OnNavigatedFrom();
+        if (Team is not null)
+        {
+            Team.Chat.Detach();
+            await Team.Call.LeaveRoomOnExitAsync();
+        }
+        await _chatSignalR.DisconnectAsync();
+    }
 
     // A hidden shell cannot own a dialog: the picker opens from the hidden timer window too.
     private static Window? ShellWindowIfShown() =>
