@@ -30,6 +30,7 @@ public partial class App : Application
         DeviceConfig.IsOfficeComputer = config.GetValue("Device:IsOfficeComputer", DeviceConfig.IsOfficeComputer);
 
         await AppHost.StartAsync();
+        AppHost.Services.GetRequiredService<ActivityTrackingService>().Start();
         AppHost.Services.GetRequiredService<NavigationService>().ShowLoginWindow();
     }
 
