@@ -27,7 +27,6 @@ public partial class TaskManagementViewModel : ObservableObject
 
     [ObservableProperty] private string _statusFilter = "All";
     [ObservableProperty] private string _errorMessage = "";
-    [ObservableProperty] private bool _isLoading;
 
     // New task form
     [ObservableProperty] private string _newTaskName = "";
@@ -54,7 +53,6 @@ public partial class TaskManagementViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadAsync()
     {
-        IsLoading = true;
         ErrorMessage = "";
         var status = StatusFilter == "All" ? null : StatusFilter;
 
@@ -83,7 +81,6 @@ public partial class TaskManagementViewModel : ObservableObject
             }
         }
         else ErrorMessage = pending.Error ?? "";
-        IsLoading = false;
     }
 
     [RelayCommand]

@@ -19,7 +19,6 @@ public partial class TodaySessionViewsModel : ObservableObject
     [ObservableProperty] private int _workCount;
     [ObservableProperty] private int _pauseCount;
     [ObservableProperty] private string _errorMessage = "";
-    [ObservableProperty] private bool _isLoading;
 
     public ObservableCollection<TodaySessionRow> Sessions { get; } = new();
 
@@ -30,9 +29,7 @@ public partial class TodaySessionViewsModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        IsLoading = true;
         var result = await _apiService.GetDailyReportAsync();
-        IsLoading = false;
         if (!result.IsSuccess) { ErrorMessage = result.Error ?? ""; return; }
 
         var report = result.Data!;
