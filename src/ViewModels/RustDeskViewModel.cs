@@ -162,10 +162,10 @@ public partial class RustDeskViewModel(ApiService api) : ObservableObject
             var result = await action();
             if (result.IsSuccess)
             {
-                ShowSuccess(successMessage);
                 // A reload runs only after a successful operation, so the state and rules reflect
-                // what the server now holds.
+                // what the server now holds. It clears the status, so the message follows it.
                 await LoadAsync();
+                ShowSuccess(successMessage);
             }
             else ShowError(result.Error ?? "Operation failed.");
         }
