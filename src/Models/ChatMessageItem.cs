@@ -13,6 +13,8 @@ public partial class ChatMessageItem : ObservableObject
     public string SenderName { get; set; } = "";
     public string Content { get; set; } = "";
     public DateTime SentAt { get; set; }
+    /// <summary>SentAt is UTC; the view shows the local time, as the day headings use.</summary>
+    public DateTime LocalSentAt => SentAt.ToLocalTime();
     public bool IsMine { get; set; }
     public string DateLabel { get; set; } = "";
 

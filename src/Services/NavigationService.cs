@@ -22,8 +22,9 @@ public class NavigationService
     }
 
     /// <summary>
-    /// There is one shell; it is hidden, not closed, while the timer window is up. With openTasks
-    /// (work ended on the office computer) the task picker opens over it.
+    /// There is one shell; it stays up beside the timer window, so team chat, calls and
+    /// announcements stay in reach while work runs. With openTasks (work ended on the office
+    /// computer) the task picker opens over it.
     /// </summary>
     public void ShowShellWindow(bool openTasks)
     {
@@ -42,10 +43,16 @@ public class NavigationService
 
     /// <summary>
     /// The pending values are set right after construction; MainViewModel reads them once its
-    /// session start has fetched the server state.
+    /// session start has fetched the server state. There is one timer window at a time: an open
+    /// one is brought forward instead.
     /// </summary>
     public void ShowMainWindow(string? feature, int? taskId, int? resumeWorkTaskId)
     {
+        if (OpenMainWindow() is { } open)
+        {
+            open.Activate();
+            return;
+        }
         var vm = Services.GetRequiredService<MainViewModel>();
         vm.PendingFeatureFromTaskPicker = feature;
         vm.PendingTaskIdFromTaskPicker = taskId;
@@ -53,8 +60,10 @@ public class NavigationService
         var window = Services.GetRequiredService<MainWindow>();
         window.DataContext = vm;
         window.Show();
-        _shell?.Hide();
     }
+
+    /// <summary>The timer window, while one is open.</summary>
+    public static MainWindow? OpenMainWindow() => Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
 
     /// <summary>
     /// Used when the session ended elsewhere: the timer window is tagged so it closes without

@@ -20,7 +20,7 @@ public partial class ShellViewModel : ObservableObject
     private readonly SignalRService _signalR;
     private readonly ChatSignalRService _chatSignalR;
 
-    [ObservableProperty] private object? _currentPage;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsTeamPageShown))] private object? _currentPage;
     /// <summary>Created once the chat hub is connected.</summary>
     [ObservableProperty] private TeamPanelViewModel? _team;
 
@@ -31,6 +31,8 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Team is for admins, or for those whose "Team" permission covers this device.</summary>
     public bool IsTeamVisible { get; }
     public bool IsRustDeskVisible { get; }
+    /// <summary>The shell keeps one Team view for its life and shows it while Team is the page.</summary>
+    public bool IsTeamPageShown => CurrentPage is TeamPanelViewModel;
 
     public ShellViewModel(ApiService apiService, UserSessionService userSession, NavigationService navigation,
         SignalRService signalR, ChatSignalRService chatSignalR, DashboardViewModel dashboard, AnnouncementsViewModel announcements)
@@ -72,7 +74,14 @@ public partial class ShellViewModel : ObservableObject
         {
             // Hubs unreachable: the pages still work over the REST API, without live updates.
         }
-        Team = Services.GetRequiredService<TeamPanelViewModel>();
+        var team = Services.GetRequiredService<TeamPanelViewModel>();
+        // The call page is on the Team page: a call that starts on any page shows it.
+        team.Call.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(CallViewModel.CallUrl) && team.Call.CallUrl != "")
+                Navigate(team);
+        };
+        Team = team;
     }
 
     [RelayCommand]
@@ -85,10 +94,18 @@ public partial class ShellViewModel : ObservableObject
         else if (page is RustDeskViewModel rustDesk) _ = rustDesk.LoadAsync();
     }
 
-    /// <summary>The Tasks button: a pick opens the timer window on it.</summary>
+    /// <summary>
+    /// The Tasks button: a pick opens the timer window on it; while a timer window is open, that
+    /// window's own task flow runs, so the pick starts or resumes work in it.
+    /// </summary>
     [RelayCommand]
     private async Task OpenTasksAsync()
     {
+        if (NavigationService.OpenMainWindow()?.DataContext is MainViewModel timer)
+        {
+            await timer.OpenTaskManagementCommand.ExecuteAsync(null);
+            return;
+        }
         var (feature, taskId, resumeWorkTaskId) = await OpenTasksForSwitchAsync();
         if (feature is not null || resumeWorkTaskId is not null)
             _navigation.ShowMainWindow(feature, taskId, resumeWorkTaskId);
@@ -160,7 +177,7 @@ public partial class ShellViewModel : ObservableObject
         Dashboard.OnNavigatedFrom();
         if (Team is not null)
         {
-            Team.Chat.Detach();
+            Team.Detach();
             await Team.Call.LeaveRoomOnExitAsync();
         }
         await _chatSignalR.DisconnectAsync();

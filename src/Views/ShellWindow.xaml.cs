@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Windows;
+using WorkSessionTracker.Desktop.Services;
 using WorkSessionTracker.Desktop.ViewModels;
 using WorkSessionTracker.Desktop.Views.Shell;
 
@@ -55,6 +57,20 @@ public partial class ShellWindow : Window
         var window = _floatingTimer;
         _floatingTimer = null;
         window?.Close();
+    }
+
+    /// <summary>
+    /// Closing the shell by hand while a timer window is open only hides it: the timer window's
+    /// own close ends the app. On logout the login window is already up and the shell closes.
+    /// </summary>
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        if (NavigationService.OpenMainWindow() is not null && !Application.Current.Windows.OfType<LoginWindow>().Any())
+        {
+            e.Cancel = true;
+            Hide();
+        }
+        base.OnClosing(e);
     }
 
     /// <summary>
