@@ -98,10 +98,10 @@ public class ApiService
 
     public async Task<ApiResult<List<DailySummarySession>>> GetDailySummaryAsync(DateTime? date = null)
     {
-        // BaseUtcOffset is the zone's standard offset and is not adjusted for daylight saving, so
-        // the server always receives the same value for a given zone. For example, UTC+05:30 sends
-        // 330 and UTC-08:00 sends -480.
-        int offsetMinutes = (int)TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes;
+        // The offset in force on the requested day (today when none is given), daylight saving
+        // included, so the server's day window matches the local day. For example, UTC+05:30
+        // sends 330 and Berlin in July sends 120.
+        int offsetMinutes = (int)TimeZoneInfo.Local.GetUtcOffset(date ?? DateTime.Now).TotalMinutes;
         string url = $"api/session/daily-summary?offsetMinutes={offsetMinutes}";
         if (date.HasValue)
             url += $"&date={date.Value:yyyy-MM-dd}";

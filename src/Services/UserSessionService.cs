@@ -21,8 +21,8 @@ public class UserSessionService
     public bool HasPermission(string feature, bool isOfficeComputer = true)
     {
         // Only the first entry for a feature counts; a later duplicate with another scope is
-        // ignored.
-        var entry = Permissions.FirstOrDefault(p => string.Equals(p.Feature, feature, StringComparison.OrdinalIgnoreCase));
+        // ignored. Null entries, which the converter leaves for other JSON kinds, match nothing.
+        var entry = Permissions.FirstOrDefault(p => string.Equals(p?.Feature, feature, StringComparison.OrdinalIgnoreCase));
         if (entry is null) return false;
         // Only "OfficeOnly" and "RemoteOnly" narrow access, and they match case-sensitively, so
         // any other or differently cased scope grants the feature everywhere.
@@ -86,7 +86,9 @@ public class UserPermissionEntryConverter : JsonConverter<UserPermissionEntry>
             return new UserPermissionEntry(feature, deviceScope);
         }
 
-        // Numbers, booleans and arrays yield no entry, leaving a null in the list.
+        // Numbers, booleans and arrays yield no entry, leaving a null in the list; an array is
+        // skipped whole.
+        reader.Skip();
         return null;
     }
 

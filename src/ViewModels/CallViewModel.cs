@@ -214,8 +214,16 @@ public partial class CallViewModel : ObservableObject
         System.Windows.Application.Current.Dispatcher.Invoke(async () =>
         {
             _ringtone.Stop();
-            if (!string.IsNullOrEmpty(PeerUserId))
-                await _chatSignalR.CancelCallAsync(PeerUserId);
+            try
+            {
+                if (!string.IsNullOrEmpty(PeerUserId))
+                    await _chatSignalR.CancelCallAsync(PeerUserId);
+            }
+            catch (Exception ex)
+            {
+                // A failed cancel must not escape the dispatcher; the call is reset either way.
+                _log.LogWarning(ex, "[CALL] CancelCall after ring timeout failed for {Peer}", PeerUserId);
+            }
             ResetCallState();
             // Set after ResetCallState, which leaves PeerUserName untouched, so the name is still
             // available for the message.
@@ -402,6 +410,14 @@ public partial class CallViewModel : ObservableObject
             "[CALL-STEP-4-DESKTOP] Callee token obtained: room={Room}, lkUrl={LkUrl}, tokenLen={TLen}",
             tokenResult.Data.RoomName, tokenResult.Data.LivekitUrl, tokenResult.Data.Token?.Length ?? 0);
 
+        // A call already joined in another room is left first, with the same notices as End call.
+        if (IsInCall && !string.IsNullOrEmpty(CurrentRoomName) && CurrentRoomName != IncomingRoomName)
+        {
+            await _chatSignalR.LeaveCallAsync(CurrentRoomName);
+            await _chatSignalR.NotifyLeftLiveKitRoomAsync(CurrentRoomName);
+            ResetCallState();
+        }
+
         // Notify the caller via SignalR
         await _chatSignalR.AcceptCallAsync(_incomingCallerUserId, IncomingRoomName);
         _log.LogInformation(
@@ -443,6 +459,10 @@ public partial class CallViewModel : ObservableObject
                 CallStatusText = "User joined the room.";
                 return;
             }
+
+            // An accept that arrives after the ring timeout or a cancel cleared the pending room
+            // has no room to join.
+            if (string.IsNullOrEmpty(_pendingRoomName)) return;
 
             // First acceptance of an outgoing call: the caller joins the room it created in
             // StartCallAsync, using the stored pending room name rather than the room named in the
@@ -486,7 +506,8 @@ public partial class CallViewModel : ObservableObject
         {
             _ringTimer.Stop();
             CallStatusText = $"{PeerUserName ?? "User"} declined the call.";
-            ResetCallState();
+            // Someone invited into a room already joined declined: the call goes on.
+            if (!IsInCall) ResetCallState();
         });
     }
 

@@ -39,6 +39,7 @@ public partial class ChatPanelViewModel : ObservableObject
     public ObservableCollection<ChatMessageItem> Messages { get; } = new();
 
     private System.Timers.Timer? _typingTimer;
+    private int _typingRoomId;
 
     // ── Message actions ───────────────────────────────────────────────────────
 
@@ -101,6 +102,8 @@ public partial class ChatPanelViewModel : ObservableObject
         Messages.Clear();
 
         var result = await _apiService.GetRoomMessagesAsync(roomId, 50);
+        // Another room was opened while this history loaded; that call fills the list.
+        if (RoomId != roomId) return;
         if (result.IsSuccess)
         {
             // With no signed-in user id, no message is marked as mine unless its sender id is also
@@ -147,15 +150,27 @@ public partial class ChatPanelViewModel : ObservableObject
         // Input is cleared before the awaits so a second send cannot reuse the same text while
         // this one is in flight.
         MessageInput = "";
-        await _chatSignalR.StopTypingAsync(RoomId);
-        await _chatSignalR.SendMessageAsync(RoomId, content);
-        IsSending = false;
+        try
+        {
+            await _chatSignalR.StopTypingAsync(RoomId);
+            await _chatSignalR.SendMessageAsync(RoomId, content);
+        }
+        catch (Exception)
+        {
+            // The hub call failed, so the text goes back into the box to be sent again.
+            MessageInput = content;
+        }
+        finally
+        {
+            IsSending = false;
+        }
     }
 
     // Called by the window when the input text changes (via TextChanged event)
     public async Task OnInputChangedAsync()
     {
         if (RoomId == 0) return;
+        _typingRoomId = RoomId;
         await _chatSignalR.StartTypingAsync(RoomId);
         // Each keystroke restarts the countdown, so a stop notice goes out only after 3 seconds
         // with no input.
@@ -164,9 +179,8 @@ public partial class ChatPanelViewModel : ObservableObject
         {
             // Created once and reused; AutoReset false makes it fire a single time per restart.
             _typingTimer = new System.Timers.Timer(3000) { AutoReset = false };
-            // Reads RoomId when it fires, so after switching rooms the stop notice targets the
-            // room now open.
-            _typingTimer.Elapsed += async (_, _) => await _chatSignalR.StopTypingAsync(RoomId);
+            // The stop notice goes to the room typed in last, even after switching rooms.
+            _typingTimer.Elapsed += async (_, _) => await _chatSignalR.StopTypingAsync(_typingRoomId);
         }
         _typingTimer.Start();
     }

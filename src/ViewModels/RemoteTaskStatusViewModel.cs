@@ -160,9 +160,8 @@ namespace WorkSessionTracker.Desktop.ViewModels
             if (IsWorking && !IsPaused)
             {
                 var elapsed = _accumulatedWork + (DateTime.Now - _workStartedAt);
-                // The hh format wraps past 24 hours and drops days, so 25:00:00 of work shows as
-                // 01:00:00.
-                DisplayTime = elapsed.ToString(@"hh\:mm\:ss");
+                // Whole hours are counted past 24, so 25 hours of work show as 25:00:00.
+                DisplayTime = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
             }
             else if (IsPaused)
             {

@@ -128,6 +128,8 @@ public partial class RustDeskViewModel(ApiService api) : ObservableObject
             () => api.RustDeskAllowIpAsync(AllowIpAddress.Trim(), null, expiry, AllowNotes),
             $"IP {AllowIpAddress} allowed successfully.");
 
+        // A failure keeps the form, so it can be corrected and sent again.
+        if (IsError) return;
         AllowIpAddress = string.Empty;
         AllowNotes = string.Empty;
         HasExpiry = false;
@@ -146,7 +148,7 @@ public partial class RustDeskViewModel(ApiService api) : ObservableObject
         }
         if (!Confirm($"Revoke access for {ip}?")) return;
         await ExecuteAsync(() => api.RustDeskRevokeIpAsync(ip), $"IP {ip} revoked.");
-        RevokeIpAddress = string.Empty;
+        if (!IsError) RevokeIpAddress = string.Empty;
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────

@@ -138,8 +138,12 @@ public partial class MainWindow : Window
         info.cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(info);
         NativeMethods.GetMonitorInfo(monitor, ref info);
 
+        // The monitor reports device pixels; the window is placed in device-independent units.
         var wa = info.rcWork;
-        return new Rect(wa.Left, wa.Top, wa.Width, wa.Height);
+        var area = new Rect(wa.Left, wa.Top, wa.Width, wa.Height);
+        if (PresentationSource.FromVisual(this)?.CompositionTarget is { } target)
+            area.Transform(target.TransformFromDevice);
+        return area;
     }
 
     private void CenterOnScreen()

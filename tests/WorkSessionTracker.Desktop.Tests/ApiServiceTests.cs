@@ -27,6 +27,9 @@ public sealed class ReplyHandler(Func<string, (HttpStatusCode Status, string Bod
     }
 }
 
+// Runs alone: the daily summary case switches the local time zone.
+[CollectionDefinition(nameof(ApiServiceTests), DisableParallelization = true)]
+[Collection(nameof(ApiServiceTests))]
 public class ApiServiceTests
 {
     public static ApiService Api(HttpMessageHandler handler) =>
@@ -95,5 +98,21 @@ public class ApiServiceTests
 
         var failed = await Api(new ReplyHandler(HttpStatusCode.NotFound, "")).GetDailySummaryAsync();
         Assert.Equal(("The requested resource was not found.", 404), (failed.Error, failed.StatusCode));
+
+        // The offset sent is the one in force on the requested day, daylight saving included.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var summer = new ReplyHandler(HttpStatusCode.OK, """{"data":[]}""");
+            await Api(summer).GetDailySummaryAsync(new DateTime(2026, 7, 1));
+            Assert.Equal("GET /api/session/daily-summary?offsetMinutes=120&date=2026-07-01", summer.Requests[0].Request);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }

@@ -48,9 +48,11 @@ public class SessionTests(LoopbackServer server) : IClassFixture<LoopbackServer>
     public void Permission_converter_reads_names_objects_and_leaves_other_kinds_null()
     {
         var entries = JsonSerializer.Deserialize<List<UserPermissionEntry?>>(
-            """["Team", {"Feature":"Reports","DEVICESCOPE":"RemoteOnly","extra":{"a":1}}, {"feature":"Chat"}, 5]""")!;
+            """["Team", {"Feature":"Reports","DEVICESCOPE":"RemoteOnly","extra":{"a":1}}, {"feature":"Chat"}, 5, ["x", 1], true]""")!;
 
-        Assert.Equal([new("Team", "Any"), new("Reports", "RemoteOnly"), new("Chat", "Any"), null], entries);
+        Assert.Equal([new("Team", "Any"), new("Reports", "RemoteOnly"), new("Chat", "Any"), null, null, null], entries);
+        // A check for a feature the list lacks passes over the nulls.
+        Assert.False(new UserSessionService { Permissions = entries! }.HasPermission("Missing"));
         Assert.Equal("""{"feature":"Team","deviceScope":"Any"}""", JsonSerializer.Serialize(new UserPermissionEntry("Team", "Any")));
     }
 
