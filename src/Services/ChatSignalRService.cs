@@ -67,7 +67,10 @@ public class ChatSignalRService
         await connection.DisposeAsync();
     }
 
-    public Task SendMessageAsync(int roomId, string content) => InvokeAsync("SendMessage", roomId, content);
+    // A message is not dropped in silence: while a connection is down the send fails, and the
+    // panel keeps the text. After logout there is no connection and nothing is sent.
+    public Task SendMessageAsync(int roomId, string content) =>
+        _connection?.InvokeAsync("SendMessage", roomId, content) ?? Task.CompletedTask;
     public Task StartTypingAsync(int roomId) => InvokeAsync("StartTyping", roomId);
     public Task StopTypingAsync(int roomId) => InvokeAsync("StopTyping", roomId);
     public Task MarkRoomReadAsync(int roomId) => InvokeAsync("MarkRoomRead", roomId);

@@ -132,5 +132,10 @@ public class HubTests(LoopbackServer server) : IClassFixture<LoopbackServer>
         await service.DisconnectAsync();
         await service.SendMessageAsync(5, "late");
         Assert.Empty(await service.GetActiveRoomsAsync());
+
+        // A connection that is down fails a message, so the chat panel keeps its text.
+        ApiConfig.BaseUrl = "http://127.0.0.1:1/";
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => service.ConnectAsync("tok-2"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.SendMessageAsync(5, "lost"));
     }
 }
