@@ -20,7 +20,7 @@ public partial class MainViewModel : ObservableObject
     private readonly IdleWarningService _idleWarningService;
     private readonly IdleDetectionService _idleDetection;
 
-    [ObservableProperty] private string _customeTitle = "";
+    [ObservableProperty] private string _customTitle = "";
     [ObservableProperty] private string _status = "Idle";
     [ObservableProperty] private string _workedTime = "00:00:00";
     [ObservableProperty] private Brush _statusColor = Brushes.Gray;
@@ -126,7 +126,7 @@ public partial class MainViewModel : ObservableObject
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += OnTimerTick;
         UpdateWindowLayout();
-        CustomeTitle = _userSessionService.UserName;
+        CustomTitle = _userSessionService.UserName;
         StartSessionAsync(); // fire-and-forget
     }
 
