@@ -630,12 +630,11 @@ public partial class CallViewModel : ObservableObject
 
                 // Each command captures its own room entry, so invites and kicks go to the room of
                 // the clicked row.
-                var capturedEntry = entry;
                 entry.InviteUserCommand = new AsyncRelayCommand<TeamMemberItem>(
-                    user => user is not null ? InviteUserAsync(capturedEntry, user) : Task.CompletedTask);
+                    user => user is not null ? InviteUserAsync(entry, user) : Task.CompletedTask);
                 entry.IsAdmin = _isAdmin;
                 entry.KickParticipantCommand = new AsyncRelayCommand<CallParticipantItem>(
-                    p => p is not null ? KickParticipantAsync(capturedEntry, p) : Task.CompletedTask);
+                    p => p is not null ? KickParticipantAsync(entry, p) : Task.CompletedTask);
 
                 ActiveRooms.Add(entry);
             }
@@ -767,7 +766,7 @@ public partial class CallViewModel : ObservableObject
             CurrentRoomName = e.RoomName;
             IsInCall        = true;
             CallUrl         = BuildCallPageUrl(e.RoomName, tokenResult.Data.Token, tokenResult.Data.LivekitUrl);
-            CallStatusText  = $"In call";
+            CallStatusText  = "In call";
             _chatSignalR.NotifyJoinedLiveKitRoomAsync(CurrentRoomName);
         });
     }
@@ -870,7 +869,7 @@ public partial class CallViewModel : ObservableObject
         // '=' would split them.
         var encodedToken   = Uri.EscapeDataString(token);
         var encodedLkUrl   = Uri.EscapeDataString(livekitUrl);
-        return $"https://meet.local/embedded.html"
+        return "https://meet.local/embedded.html"
              + $"?token={encodedToken}&lkurl={encodedLkUrl}&room={Uri.EscapeDataString(roomName)}";
     }
 }

@@ -835,8 +835,7 @@ public partial class MainViewModel : ObservableObject
                     IsWorking = true;
                     IsPaused = true;
                     WorkedTime = _accumulatedWorkTime.ToString(@"hh\:mm\:ss");
-                    var pauseWait = DateTime.Now - _pauseStartedAt;
-                    DisplayTime = pauseWait.ToString(@"hh\:mm\:ss");
+                    DisplayTime = (DateTime.Now - _pauseStartedAt).ToString(@"hh\:mm\:ss");
                     PauseElapsed = DisplayTime;
                     Status = "Paused";
                 }
@@ -872,8 +871,7 @@ public partial class MainViewModel : ObservableObject
                     IsPaused = true;
                     _idleWarningService.Stop();
                     WorkedTime = _accumulatedWorkTime.ToString(@"hh\:mm\:ss");
-                    var pauseWait2 = DateTime.Now - _pauseStartedAt;
-                    DisplayTime = pauseWait2.ToString(@"hh\:mm\:ss");
+                    DisplayTime = (DateTime.Now - _pauseStartedAt).ToString(@"hh\:mm\:ss");
                     PauseElapsed = DisplayTime;
                     Status = "Paused";
                     UpdateVisuals();

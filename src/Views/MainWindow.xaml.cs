@@ -58,8 +58,7 @@ public partial class MainWindow : Window
         // marshalled to the dispatcher.
         Dispatcher.Invoke(() =>
         {
-            var host = App.AppHost!;
-            var nav = host.Services.GetRequiredService<Services.NavigationService>();
+            var nav = App.AppHost!.Services.GetRequiredService<Services.NavigationService>();
 
             if (DataContext is MainViewModel mainVm && mainVm.IsSecondaryDevice)
                 nav.ShowLoginWindow();
@@ -129,8 +128,7 @@ public partial class MainWindow : Window
         // work area is used.
         if (handle == IntPtr.Zero)
         {
-            var sw = SystemParameters.WorkArea;
-            return new Rect(sw.Left, sw.Top, sw.Width, sw.Height);
+            return SystemParameters.WorkArea;
         }
 
         var monitor = NativeMethods.MonitorFromWindow(handle, NativeMethods.MONITOR_DEFAULTTONEAREST);
@@ -206,13 +204,13 @@ public partial class MainWindow : Window
     {
         // Windows closed with Tag "AutoLogout" or "SwitchTask" skip the confirmation prompt and
         // close immediately; both branches act the same.
-        if (Tag is string reason && reason == "AutoLogout")
+        if (Tag is "AutoLogout")
         {
             _closeConfirmed = true;
             base.OnClosing(e);
             return;
         }
-        if (Tag is string reason2 && reason2 == "SwitchTask")
+        if (Tag is "SwitchTask")
         {
             _closeConfirmed = true;
             base.OnClosing(e);
@@ -288,8 +286,7 @@ public partial class MainWindow : Window
             return;
 
         await vm.PerformLogoutAsync();
-        var host = App.AppHost!;
-        var nav = host.Services.GetRequiredService<Services.NavigationService>();
+        var nav = App.AppHost!.Services.GetRequiredService<Services.NavigationService>();
         nav.ShowLoginWindow();
         // Without this flag, OnClosing would cancel the close and ask for confirmation after
         // logout already happened.
